@@ -53,14 +53,8 @@ namespace PacketProtocl.Tests
         // The address SendOrREC takes for this host: the first IPv4 of its DNS entry, else 127.0.0.1.
         static string LocalAddress()
         {
-            foreach (IPAddress address in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
-            {
-                if (address.AddressFamily == AddressFamily.InterNetwork)
-                {
-                    return address.ToString();
-                }
-            }
-            return "127.0.0.1";
+            IPAddress found = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
+            return found == null ? "127.0.0.1" : found.ToString();
         }
 
         [Fact]
