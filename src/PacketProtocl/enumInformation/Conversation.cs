@@ -160,19 +160,19 @@ namespace PacketAssort
     {
         public override void AddData(ConversationList data)
         {
-            int temp = 0;
+            int seqDiff = 0;
             for (int i = packetData.Count - 1; i >= 0; i-- )
             {
                 if (data.Header.SrcIP.Trim() == packetData[i].Header.SrcIP.Trim()) 
                 { 
-                    temp = ((TCPPakcetHeader)data.Header).Seq - ((TCPPakcetHeader)packetData[i].Header).Seq;
-                    if(temp>=0)
+                    seqDiff = ((TCPPakcetHeader)data.Header).Seq - ((TCPPakcetHeader)packetData[i].Header).Seq;
+                    if(seqDiff>=0)
                     {
-                        if(temp==0)
+                        if(seqDiff==0)
                         {
                             return;
                         }
-                        else if(temp>0)
+                        else if(seqDiff>0)
                         {
                             packetData.Insert(i+1, data);
                             return;
@@ -323,11 +323,11 @@ namespace PacketAssort
         {
             IPAddress addr = IPAddress.Parse("127.0.0.1");
             IPAddress[] addrList = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
-            foreach (IPAddress temp in addrList)
+            foreach (IPAddress address in addrList)
             {
-                if (temp.AddressFamily == AddressFamily.InterNetwork)
+                if (address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    addr = temp;
+                    addr = address;
                     break;
                 }
             }
