@@ -321,7 +321,7 @@ namespace PacketAssort
 
         public static string SendOrREC(string sourceIP)
         {
-            IPAddress addr = IPAddress.Parse("127.0.0.1");
+            IPAddress addr = IPAddress.Loopback;
             IPAddress[] addrList = Dns.GetHostEntry(Dns.GetHostName()).AddressList;
             foreach (IPAddress address in addrList)
             {
