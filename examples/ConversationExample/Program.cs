@@ -21,7 +21,7 @@ namespace ConversationExample
         {
             // SendOrREC takes this host's first IPv4 address as its own.
             IPAddress found = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
-            string local = found == null ? "127.0.0.1" : found.ToString();
+            string local = (found ?? IPAddress.Loopback).ToString();
             string server = "192.0.2.10";
 
             Conversation.InitDictionary();

@@ -50,11 +50,11 @@ namespace PacketProtocl.Tests
             return text.ToString();
         }
 
-        // The address SendOrREC takes for this host: the first IPv4 of its DNS entry, else 127.0.0.1.
+        // The address SendOrREC takes for this host: the first IPv4 of its DNS entry, else the loopback address.
         static string LocalAddress()
         {
             IPAddress found = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
-            return found == null ? "127.0.0.1" : found.ToString();
+            return (found ?? IPAddress.Loopback).ToString();
         }
 
         [Fact]
